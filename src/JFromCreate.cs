@@ -164,4 +164,21 @@ namespace War3MapCheck
             return new List<string>();
         }
     }
+
+    /// <summary>一个由 CreateTrigger 找出的触发器；条件 / 动作函数名取自对应行里的 "function Xxx)"</summary>
+    internal class JTrigger
+    {
+        public int Idx, Line;
+        public string Var = "", InFunc = "", CondLine = "", ActionLine = "";
+        public List<string> Events = new List<string>();
+        public string CondFunc { get { return JFromCreate.FnameOf(CondLine); } }
+        public string ActionFunc { get { return JFromCreate.FnameOf(ActionLine); } }
+    }
+
+    internal class JFunc
+    {
+        public string Name = "";
+        public int Start, End;
+        public List<string> Body = new List<string>();
+    }
 }

@@ -31,7 +31,7 @@ namespace War3MapCheck
             // Startup work waits for Shown so the API prompt and any error text appear over a
             // visible window. A missing AI config is asked for first, then a file passed on the
             // command line is opened.
-            Shown += delegate { RefreshAiLabel(); if (!_cfg.Ready) AskForApi(true); if (_startArgs.Length > 0) Open(_startArgs[0]); };
+            Shown += delegate { RefreshAiLabel(); if (!_cfg.Ready) AskForApi(true); if (_startArgs.Length > 0 && !_startArgs[0].StartsWith("--")) Open(_startArgs[0]); };
         }
 
         // ==================== 界面 ====================
@@ -221,7 +221,7 @@ namespace War3MapCheck
                 // Render keeps the detected context and source in static fields. Every later
                 // Title, Trigger and Export call uses the file opened last.
                 Render.Ctx = Render.Detect(src.Lines); Render.Src = src;
-                _btnAi.Enabled = _btnBatch.Enabled = _dropExport.Enabled = true; _search.Enabled = true;
+                _btnAi.Enabled = _btnBatch.Enabled = _dropExport.Enabled = true; _search.Enabled = _list.Enabled = true;
                 FillList();
                 if (_list.Items.Count > 0) _list.SelectedIndex = 0;
                 _st.Text = string.Format("反推出 {0} 个触发器（事件 {1} / 条件 {2} / 动作 {3}）；局部变量表 {4}",
@@ -309,16 +309,7 @@ namespace War3MapCheck
             Task.Run(delegate
             {
                 string err;
-                string r = Ai.Chat(cfg,
-                    "你是《魔兽争霸3》地图触发器分析助手。用户会给你一段由 war3map.j 反推出来的「中文伪触发器」" +
-                    "（YDWE 局部变量会被显示成 局部[#哈希]，那是正常现象，代表一个变量）。\n" +
-                    "请用作者/玩家都能看懂的话说明它做什么。要求：\n" +
-                    "1) 分四段：【触发时机】【做了什么】【数值与公式】【备注】。\n" +
-                    "2) 数值只依据给定内容，不要编造；给出公式时把等级/属性代入关系写清楚。\n" +
-                    "3) 出现技能名/物品名就沿用，不要另起名字。\n" +
-                    "4) 不确定的地方标「（不确定）」。\n" +
-                    "5) 简体中文，全文 400 字以内，不要复述原始 JASS。" +
-                    (string.IsNullOrEmpty(cfg.Extra) ? "" : "\n" + cfg.Extra),
+                string r = Ai.Chat(cfg, Ai.SystemPrompt(cfg),
                     Ai.BuildUser(mapName, t, fs, src), out err);
                 // Task.Run runs off the UI thread, so control updates are posted back with
                 // BeginInvoke. A null reply means failure, and err then holds the reason.
@@ -374,9 +365,9 @@ namespace War3MapCheck
                     this.BeginInvoke(new Action(delegate
                     {
                         SetBusy(false);
-                        // The count is the number of pieces left after splitting the Markdown at
-                        // "\r\n## " headings.
-                        _ai.Text = "已写入：" + outPath + "\r\n（共 " + md.Split(new[] { "\r\n## " }, StringSplitOptions.None).Length + " 个）";
+                        // The count is the number of "\r\n## " headings: the pieces after splitting, less
+                        // the head before the first one.
+                        _ai.Text = "已写入：" + outPath + "\r\n（共 " + (md.Split(new[] { "\r\n## " }, StringSplitOptions.None).Length - 1) + " 个）";
                         _st.Text = "批量完成：" + outPath;
                     }));
                 });

@@ -375,4 +375,23 @@ namespace War3MapCheck
             return false;
         }
     }
+
+    /// <summary>一个物体（单位 / 技能 / 物品…）：F 是普通字段，A 是数组字段，Lbl 是字段的中文标签</summary>
+    class ObjEntry
+    {
+        public string Id = "", Type = "", Parent = "", Name = "", Suffix = "";
+        public bool FromSlkBase, NameFromBase, SuffixFromBase;
+        public System.Collections.Generic.Dictionary<string, string> F = new System.Collections.Generic.Dictionary<string, string>(StringComparer.Ordinal);
+        public System.Collections.Generic.Dictionary<string, string[]> A = new System.Collections.Generic.Dictionary<string, string[]>(StringComparer.Ordinal);
+        public System.Collections.Generic.Dictionary<string, string> Lbl = new System.Collections.Generic.Dictionary<string, string>(StringComparer.Ordinal);
+
+        // 数组字段优先；否则把普通字段按逗号拆开
+        public string[] List(string key)
+        {
+            string[] a; string v;
+            if (A.TryGetValue(key, out a)) return a;
+            if (F.TryGetValue(key, out v)) return v.Split(',');
+            return new string[0];
+        }
+    }
 }

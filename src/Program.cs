@@ -15,8 +15,6 @@ namespace War3MapCheck
         {
             // A null args array is normalised here, but the checks below still read args directly.
             _rawArgs = args ?? new string[0];
-            Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
             UiScale.Init();
             Application.ThreadException += (s, e) => ShowError(e.Exception);
             AppDomain.CurrentDomain.UnhandledException += (s, e) => ShowError(e.ExceptionObject as Exception);
@@ -43,6 +41,10 @@ namespace War3MapCheck
             // Environment.Exit is used so the CLI exit code is returned even if other foreground
             // threads are still running.
             if (args.Length > 0 && args[0] == "--cli") { AttachConsoleForCli(); Environment.Exit(Cli.Run(args)); return; }
+            // Visual styles are set only on the GUI path: under Mono they need an X display, which
+            // the command-line modes above don't.
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
             MainForm mf = new MainForm(args);
             // With --no-update, both the background check and the form hook are skipped.
             if (!Flag(args, "--no-update"))

@@ -161,4 +161,30 @@ namespace War3MapCheck
             MpqArchive.StormFallback = Try;
         }
     }
+
+    /// <summary>
+    /// 让 stormlib.dll 可被加载：程序集里内嵌了它、而程序目录下没有时，先写出来。每个进程只做一次，从不抛异常。
+    /// </summary>
+    internal static class Native
+    {
+        private static bool _done;
+        public static void Ensure()
+        {
+            if (_done) return; _done = true;
+            try
+            {
+                string dst = Path.Combine(Program.BaseDir, "stormlib.dll");
+                if (File.Exists(dst)) return;
+                var asm = typeof(Native).Assembly;
+                foreach (string n in asm.GetManifestResourceNames())
+                {
+                    if (!n.EndsWith("stormlib.dll", StringComparison.OrdinalIgnoreCase)) continue;
+                    using (Stream s = asm.GetManifestResourceStream(n))
+                    using (FileStream f = File.Create(dst)) s.CopyTo(f);
+                    return;
+                }
+            }
+            catch { }
+        }
+    }
 }

@@ -1169,4 +1169,79 @@ namespace War3MapCheck
             }
         }
     }
+
+    // ---------------- wtg 数据模型 ----------------
+    class WtgFile
+    {
+        public string Path = "", Error = "";
+        public bool Ok;
+        public int VarCount;
+        public List<WtgCategory> Categories = new List<WtgCategory>();
+        public List<WtgTrigger> Triggers = new List<WtgTrigger>();
+        public Dictionary<string, int> CalledBy = new Dictionary<string, int>(StringComparer.Ordinal);
+    }
+
+    class WtgCategory
+    {
+        public int Id;
+        public string Name = "";
+    }
+
+    class WtgTrigger
+    {
+        public int Index, Type, Enable, Wct, Close, Run, CategoryId, EcaCount;
+        public string Name = "", Des = "", Category = "", EventSummary = "", SearchKey = "";
+        public List<WtgEcaList> Roots = new List<WtgEcaList>();
+        public List<string> Lines = new List<string>();
+        public List<string> Callees = new List<string>();
+        public List<WtgCallSite> CallSites = new List<WtgCallSite>();
+    }
+
+    // 一条事件 / 条件 / 动作 / 调用
+    class WtgEca
+    {
+        public string TypeKey = "", Name = "", Title = "";
+        public int Enable, Count;
+        public List<object> Args = new List<object>();      // WtgArg / WtgArrayArg / WtgEca
+        public List<WtgEcaList> Children = new List<WtgEcaList>();
+    }
+
+    class WtgEcaList
+    {
+        public string Label = "";
+        public List<WtgEca> Items = new List<WtgEca>();
+    }
+
+    class WtgArg
+    {
+        public int Kind;
+        public string Value = "";
+    }
+
+    class WtgArrayArg
+    {
+        public string Value = "";
+        public object Index;
+    }
+
+    // 「运行触发器」的一处调用：被调者、传参与门槛
+    class WtgCallSite
+    {
+        public string CalleeVar = "", Flag = "";
+        public List<WtgParamPass> Params = new List<WtgParamPass>();
+        public List<WtgGate> Gates = new List<WtgGate>();
+    }
+
+    // Kind：0=字面值 1=转传局部变量 2=表达式
+    class WtgParamPass
+    {
+        public string Name = "", Text = "";
+        public int Kind;
+    }
+
+    class WtgGate
+    {
+        public string Param = "";
+        public List<string> Allowed = new List<string>();
+    }
 }
