@@ -52,28 +52,7 @@ namespace War3MapCheck.Tests
             return new JavaScriptSerializer().Serialize(new { choices = new[] { new { message = new { role = "assistant", content } } } });
         }
 
-        const string Jass = @"function Trig_A_Conditions takes nothing returns boolean
-    return GetSpellAbilityId() == 'A000'
-endfunction
-function Trig_A_Actions takes nothing returns nothing
-    call UnitDamageTargetBJ(GetTriggerUnit(), GetSpellTargetUnit(), 250.00, ATTACK_TYPE_NORMAL, DAMAGE_TYPE_MAGIC)
-endfunction
-function Trig_B_Actions takes nothing returns nothing
-    call DisplayTextToForce(GetPlayersAll(), ""hello"")
-endfunction
-function InitTrig_A takes nothing returns nothing
-    set gg_trg_A = CreateTrigger()
-    call TriggerRegisterAnyUnitEventBJ(gg_trg_A, EVENT_PLAYER_UNIT_SPELL_EFFECT)
-    call TriggerAddCondition(gg_trg_A, Condition(function Trig_A_Conditions))
-    call TriggerAddAction(gg_trg_A, function Trig_A_Actions)
-endfunction
-function InitTrig_B takes nothing returns nothing
-    set gg_trg_B = CreateTrigger()
-    call TriggerRegisterTimerEventPeriodic(gg_trg_B, 2.00)
-    call TriggerAddAction(gg_trg_B, function Trig_B_Actions)
-endfunction";
-
-        static JSource Src() { return new JSource { Path = "/tmp/测试图.j", Lines = Jass.Replace("\r\n", "\n").Split('\n') }; }
+        static JSource Src() { return new JSource { Path = "/tmp/测试图.j", Lines = CoreTests.Script.Replace("\r\n", "\n").Split('\n') }; }
 
         [Fact]
         public void ChatPostsModelMessagesAndKeyAndReturnsContent()

@@ -10,7 +10,7 @@ namespace War3MapCheck.Tests
 {
     public class CoreTests
     {
-        const string Script = @"globals
+        internal const string Script = @"globals
     trigger gg_trg_Fire = null
     trigger gg_trg_Tick = null
 endglobals

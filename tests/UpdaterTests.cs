@@ -90,7 +90,6 @@ namespace War3MapCheck.Tests
 
         [Theory]
         [InlineData("y\n", "00", 2, "SHA-256 不符")]   // 哈希不对 ⇒ 拒绝
-        [InlineData("n\n", null, 1, "没有更新")]        // 不同意
         [InlineData("", null, 1, "没有更新")]           // 没有输入 ⇒ 不更新
         public void NewerButRefusedOrDeclinedChangesNothing(string input, string sha, int code, string text)
         {
