@@ -101,7 +101,7 @@ namespace War3MapCheck
             _test.Click += (s, e) => DoTest();
             Controls.Add(_test);
 
-            _status = new Label { Location = new Point(x + 108, y + 6), Size = new Size(420, 22), ForeColor = Color.DimGray };
+            _status = new Label { Location = new Point(x + 108, y + 6), Size = new Size(300, 22), ForeColor = Color.DimGray };
             Controls.Add(_status);
 
             _save = new Button { Text = "保存", Location = new Point(x + 420, y), Size = new Size(90, 30) };
