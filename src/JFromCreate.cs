@@ -120,7 +120,7 @@ namespace War3MapCheck
                 }
                 var t = new JTrigger { Idx = result.Count, Line = i + 1, Var = var, InFunc = inFunc };
                 // 同一函数内往下扫，遇到同一变量再次 CreateTrigger 即停
-                string reAgain = "^\\s*" + Regex.Escape(var) + "\\s*=\\s*CreateTrigger";
+                string reAgain = "^\\s*(?:set\\s+)?" + Regex.Escape(var) + "\\s*=\\s*CreateTrigger";
                 // The scan stops at the first line owned by another function, so registrations
                 // made elsewhere are never attached.
                 for (int j = i + 1; j < lines.Length && owner[j] == head; j++)

@@ -196,6 +196,9 @@ namespace War3MapCheck
             // The old view is cleared before loading, so a failed load does not leave the previous
             // map's text on screen.
             _code.Text = ""; _ai.Text = ""; _list.Items.Clear(); _search.Enabled = false;
+            // 旧图的触发器也清掉（换新对象，后台批量可能还拿着旧的）；读不出脚本时导出与批量不可用
+            _all = new List<JTrigger>(); _funcs = new Dictionary<string, JFunc>();
+            _btnAi.Enabled = _btnBatch.Enabled = _dropExport.Enabled = false;
             try
             {
                 var src = JSource.Load(path); _src = src;
@@ -359,12 +362,13 @@ namespace War3MapCheck
                     string md = Ai.Batch(cfg, src, all, funcs, mapName, onlyAbil, mc,
                         delegate (int d, int n, string title) { try { this.BeginInvoke(new Action(delegate { _st.Text = "生成中 " + d + "/" + n + "：" + title; })); } catch { } },
                         delegate { return _cancel; });
-                    // A failed write is swallowed. The completion message below is shown either
-                    // way.
-                    try { File.WriteAllText(outPath, md, new UTF8Encoding(true)); } catch { }
+                    // A failed write is reported, and the generated text is shown so it is not lost.
+                    string werr = null;
+                    try { File.WriteAllText(outPath, md, new UTF8Encoding(true)); } catch (Exception ex) { werr = ex.Message; }
                     this.BeginInvoke(new Action(delegate
                     {
                         SetBusy(false);
+                        if (werr != null) { _ai.Text = "写入失败：" + werr + "\r\n\r\n" + md; _st.Text = "批量生成完了，但没写进 " + outPath; return; }
                         // The count is the number of "\r\n## " headings: the pieces after splitting, less
                         // the head before the first one.
                         _ai.Text = "已写入：" + outPath + "\r\n（共 " + (md.Split(new[] { "\r\n## " }, StringSplitOptions.None).Length - 1) + " 个）";

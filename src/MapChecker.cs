@@ -379,6 +379,8 @@ namespace War3MapCheck
                 string dir = keep
                     ? Path.Combine(outDir, "_解包", SanDir(res.Label))
                     : Path.Combine(Path.GetTempPath(), "war3map检查器_解包", SanDir(res.Label));
+                // 同名图重用解包目录：先清掉上一次的旧文件
+                if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.CreateDirectory(dir);
                 res.UnpackDir = dir;
                 res.Kept = keep;
@@ -500,8 +502,8 @@ namespace War3MapCheck
                 // A UTF-8 byte order mark is skipped before matching "STRING".
                 int o = (h.Length > 3 && h[0] == 239 && h[1] == 187 && h[2] == 191) ? 3 : 0;
                 if (h.Length > o + 7 && Encoding.ASCII.GetString(h, o, 6) == "STRING" && fsize > bestSTLen) { bestSTLen = fsize; bestST = b; }
-                // The trigger marker is expected at bytes 4..7 of the block.
-                if (h.Length > 8 && h[4] == 'W' && h[5] == 'T' && h[6] == 'G' && h[7] == '!' && fsize > bestWLen) { bestWLen = fsize; bestW = b; }
+                // The trigger marker is expected at bytes 0..3 of the block.
+                if (h.Length > 8 && h[0] == 'W' && h[1] == 'T' && h[2] == 'G' && h[3] == '!' && fsize > bestWLen) { bestWLen = fsize; bestW = b; }
                 if (jDone.Length == 0)
                 {
                     string txt = Encoding.UTF8.GetString(h);

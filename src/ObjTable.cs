@@ -185,22 +185,23 @@ namespace War3MapCheck
 
         /// <summary>
         /// Name lookup goes through up to three _parent steps. The parent is resolved first by a
-        /// recursive call on a one-entry dictionary, so its Name and Suffix are final before the
-        /// child borrows them.
+        /// recursive call on a one-entry dictionary that still looks parents up in the whole table,
+        /// so its Name and Suffix are final before the child borrows them.
         /// </summary>
-        static void ResolveNames(System.Collections.Generic.Dictionary<string, ObjEntry> d, int depth)
+        static void ResolveNames(System.Collections.Generic.Dictionary<string, ObjEntry> d, int depth, System.Collections.Generic.Dictionary<string, ObjEntry> all = null)
         {
+            all = all ?? d;
             foreach (ObjEntry e in d.Values)
             {
                 string nm = ""; foreach (string f in NAME_FIELDS) { string v; if (e.F.TryGetValue(f, out v) && v.Trim().Length > 0) { nm = v.Trim(); break; } }
                 string sfx = ""; string v2; if (e.F.TryGetValue("EditorSuffix", out v2)) sfx = v2.Trim();
                 // 1) 沿 _parent 回溯（最多 3 层）：本体没有名字或后缀时，取上游的名字与后缀
-                if (depth < 3 && e.Parent.Length > 0 && e.Parent != e.Id && d.TryGetValue(e.Parent, out ObjEntry p))
+                if (depth < 3 && e.Parent.Length > 0 && e.Parent != e.Id && all.TryGetValue(e.Parent, out ObjEntry p))
                 {
                     // Resolving the parent here writes its Name and Suffix in place. That can run
                     // again when the outer loop reaches the parent itself, which is harmless
                     // because the result is the same.
-                    ResolveNames(new System.Collections.Generic.Dictionary<string, ObjEntry>(StringComparer.Ordinal) { { p.Id, p } }, depth + 1);
+                    ResolveNames(new System.Collections.Generic.Dictionary<string, ObjEntry>(StringComparer.Ordinal) { { p.Id, p } }, depth + 1, all);
                     if (nm.Length == 0 && p.Name.Length > 0) { nm = p.Name; e.NameFromBase = true; }
                     if (sfx.Length == 0 && p.Suffix.Length > 0) { sfx = p.Suffix; e.SuffixFromBase = true; }
                 }

@@ -458,12 +458,12 @@ namespace War3MapCheck
             {
                 var sb = new StringBuilder();
                 sb.Append(NormCc4(t.CondLine ?? ""));
-                foreach (var l in JFromCreate.Body(funcs, t.CondFunc)) sb.Append(' ').Append(l);
+                foreach (var l in JFromCreate.Body(funcs, t.CondFunc)) sb.Append(' ').Append(NormCc4(l));
                 foreach (Match am in ReCc4.Matches(sb.ToString()))
                 {
                     string cc = am.Groups[1].Value;
                     if (cc.Length != 4 || !Regex.IsMatch(cc, @"^[A-Za-z][0-9A-Za-z]{3}$")) continue;  // 技能码必字母开头
-                    if (ids.Contains(cc)) continue;
+                    if (ids.Exists(x => x.StartsWith(cc + "·", StringComparison.Ordinal))) continue;
                     string n = src.AbilityName(cc);
                     if (!string.IsNullOrEmpty(n) && n != cc) ids.Add(cc + "·" + n);
                 }
@@ -494,7 +494,7 @@ namespace War3MapCheck
             var ids = new List<string>();
             var sb = new StringBuilder();
             sb.Append(NormCc4(t.CondLine ?? ""));
-            foreach (var l in JFromCreate.Body(funcs, t.CondFunc)) sb.Append(' ').Append(l);
+            foreach (var l in JFromCreate.Body(funcs, t.CondFunc)) sb.Append(' ').Append(NormCc4(l));
             foreach (Match am in ReCc4.Matches(sb.ToString()))
             {
                 string cc = am.Groups[1].Value;

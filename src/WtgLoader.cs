@@ -729,8 +729,8 @@ namespace War3MapCheck
             {
                 if (list.Label != "动作") continue;
                 var state = new Dictionary<string, string>(StringComparer.Ordinal);
-                foreach (WtgEca e in list.Items)
-                    WalkCall(e, t, new List<WtgGate>(), state, 0);
+                // 顶层动作当作一个子列表交给 WalkCall 的通用循环，局部变量赋值按顺序登记
+                WalkCall(new WtgEca { Children = { list } }, t, new List<WtgGate>(), state, 0);
             }
         }
 
@@ -826,11 +826,10 @@ namespace War3MapCheck
                 {
                     if (list.Label == "条件") continue;
                     bool isElse = list.Label == "否则";
-                    // Each branch gets its own copy of the state, so assignments in one branch are
-                    // not seen in the other or after the if.
-                    var branchState = new Dictionary<string, string>(state);
-                    foreach (WtgEca item in list.Items)
-                        WalkCall(item, t, isElse ? gates : thenGates, branchState, depth + 1);
+                    // Each branch goes through the generic loop below as its own child list: it gets
+                    // its own copy of the state and records assignments in order, which are not seen
+                    // in the other branch or after the if.
+                    WalkCall(new WtgEca { Children = { list } }, t, isElse ? gates : thenGates, state, depth + 1);
                 }
                 // Returns early so the if's children are not walked a second time by the generic
                 // loop below.

@@ -67,6 +67,32 @@ endfunction";
             Assert.DoesNotContain("UnitDamageTargetBJ", text);
         }
 
+        // 同一变量用 set 再建一个触发器：前一个到此为止
+        [Fact]
+        public void SetCreateTriggerAgainStartsANewTrigger()
+        {
+            string[] lines = Script.Replace("function Trig_Tick_Actions )", "function Trig_Tick_Actions )\n    set gg_trg_Tick = CreateTrigger(  )\n" +
+                "    call TriggerRegisterTimerEventPeriodic( gg_trg_Tick, 5.00 )\n    call TriggerAddAction( gg_trg_Tick, function Trig_Fire_Actions )")
+                .Replace("\r\n", "\n").Split('\n');
+            List<JTrigger> all = JFromCreate.Extract(lines);
+            Assert.Equal(3, all.Count);
+            Assert.Single(all[1].Events);
+            Assert.Equal("Trig_Tick_Actions", all[1].ActionFunc);
+            Assert.Equal("Trig_Fire_Actions", all[2].ActionFunc);
+        }
+
+        // 条件体里的十六进制 fourCC（$41487462 = 'AHtb'）也认得出技能
+        [Fact]
+        public void HexAbilityCodeInConditionBodyNamesTheAbility()
+        {
+            string[] lines = Script.Replace("== 'AHtb'", "== $41487462").Replace("\r\n", "\n").Split('\n');
+            JTrigger t = JFromCreate.Extract(lines)[0];
+            Dictionary<string, JFunc> funcs = JFromCreate.FuncIndex(lines);
+            Assert.Equal(new[] { "AHtb" }, Render.AbilityIdsOf(t, funcs));
+            JSource src = new JSource { Obj = new ObjTable() }; src.Obj.LoadStd();
+            Assert.Contains("[AHtb·" + src.AbilityName("AHtb") + "]", Render.Title(t, funcs, src));
+        }
+
         [Fact]
         public void CliPrintsEveryTriggerOrSaysWhyNot()
         {
@@ -92,6 +118,19 @@ endfunction";
             e.A["abilList"] = new[] { "zzzz" };
             Assert.Equal("zzzz", t.AbilityListOf(e));
             Assert.Equal("", t.BuffsOf(e));
+        }
+
+        // 只有祖父有名字：父在子之前解析过，子还得拿到祖父的名字
+        [Fact]
+        public void ParentChainBorrowsGrandparentName()
+        {
+            string j = Temp("war3map.j", Script);
+            Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(j), "table"));
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(j), "table", "ability.ini"),
+                "[A000]\nName = \"火球\"\n[A001]\n_parent = \"A000\"\n[A002]\n_parent = \"A001\"\n");
+            ObjTable t = ObjTable.LoadFromNear(j);
+            Assert.Equal("火球", t.Ability["A001"].Name);
+            Assert.Equal("火球", t.Ability["A002"].Name);
         }
     }
 

@@ -18,7 +18,7 @@ namespace War3MapCheck.Tests
             return p;
         }
 
-        // 每次换新路径、用完删掉解包目录：MapPack 不清旧目录，留下的旧文件会掩盖读坏
+        // 每次换新路径、用完删掉解包目录
         static JSource Load(byte[] b)
         {
             string p = Temp(b);
@@ -40,12 +40,13 @@ namespace War3MapCheck.Tests
             Assert.Contains("[A000·火焰冲击]", Render.Title(ts[0], JFromCreate.FuncIndex(src.Lines), src));
         }
 
-        // 没有 war3map.j：按块号读出改了名的脚本
+        // 没有 war3map.j / war3map.wtg：按块号读出改了名的脚本和触发器文件（开头是 WTG!）
         [Fact]
         public void RenamedScriptIsFoundByContent()
         {
             JSource src = Load(File.ReadAllBytes(Data("renamed.w3x")));
             Assert.Contains("脚本被改名", src.Note);
+            Assert.Contains("war3map.wtg 被改名", src.Note);
             Assert.Equal(4, JFromCreate.Extract(src.Lines).Count);
         }
 

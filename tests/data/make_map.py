@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""生成测试地图包 test.w3x / renamed.w3x：512 字节 HM3W 头 + MPQ v0。
+"""生成测试地图包 test.w3x / renamed.w3x（脚本与触发器文件改了名）：512 字节 HM3W 头 + MPQ v0。
 MPQ 写法自成一套（加密表、哈希、zlib 均在此实现），不依赖程序里的 C# 读取器。
 用法：python3 make_map.py（输出到本脚本所在目录）。
 test.w3x 里 war3map.j 紧跟 MPQ 头（偏移 512+32），测试按这个位置改坏数据。"""
@@ -146,5 +146,6 @@ if __name__ == '__main__':
     lst = b'war3map.j\r\nwar3map.wts\r\nwar3map.w3a\r\n'
     build(os.path.join(d, 'test.w3x'), [('war3map.j', J, 'zip'), ('war3map.wts', WTS, 'zipenc'),
                                         ('war3map.w3a', w3a(), 'single'), ('(listfile)', lst, 'plain')])
+    wtg = (b'WTG!' + struct.pack('<5i', 7, 0, 2, 0, 0)).ljust(256, b'\0')   # 空触发器文件，凑够 256 字节
     build(os.path.join(d, 'renamed.w3x'), [('scripts\\x.j', J, 'zip'), ('war3map.wts', WTS, 'zipenc'),
-                                           ('war3map.w3a', w3a(), 'single')])
+                                           ('war3map.w3a', w3a(), 'single'), ('scripts\\t.bin', wtg, 'plain')])
