@@ -55,6 +55,7 @@ namespace War3MapCheck.Tests
             string p = Path.Combine(Path.GetTempPath(), "wtgtest_" + Guid.NewGuid().ToString("N") + ".wtg");
             using (BinaryWriter w = new BinaryWriter(File.Create(p)))
             {
+                // 头：WTG!、版本 7、0 个分类、变量区 2 与 0 个变量、1 个触发器；触发器：名字、说明、类型 / 启用 / wct / 关闭 / 运行 / 分类
                 w.Write(Encoding.ASCII.GetBytes("WTG!")); w.Write(7); w.Write(0); w.Write(2); w.Write(0); w.Write(1);
                 Z(w, "T"); Z(w, ""); foreach (int v in new[] { 0, 1, 0, 0, 0, 0 }) w.Write(v);
                 E[] acts = { Set("x", "1"), If("x", "1", Run("gg_trg_B")), If("z", "3", Set("y", "2"), If("y", "2", Run("gg_trg_C"))) };
