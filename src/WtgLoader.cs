@@ -82,7 +82,7 @@ namespace War3MapCheck
 
         private static List<string> LoadLog = new List<string>();
 
-        private static R r = new R();
+        private static Reader reader = new Reader();
 
         private class UiDef
         {
@@ -432,14 +432,14 @@ namespace War3MapCheck
             // An argument is kind, value text, a flag for a nested function call, then a flag for
             // an array index. The two flags are read in this order no matter what the first one
             // held.
-            int kind = r.I32();
-            string value = r.Z();
+            int kind = reader.I32();
+            string value = reader.Str();
             object result = null;
             // A nested call replaces the plain value. If an array index also follows, the array
             // wrapper wins and the nested call is discarded.
-            if (r.I32() == 1)
+            if (reader.I32() == 1)
                 result = ReadEca(false, true);
-            if (r.I32() == 1)
+            if (reader.I32() == 1)
                 result = new WtgArrayArg { Value = value, Index = ReadArg() };
             if (result != null) return result;
             return new WtgArg { Kind = kind, Value = value };
@@ -476,12 +476,11 @@ namespace War3MapCheck
             // Count is this node plus all its descendants. The top-level sums use it as the
             // trigger's total ECA count.
             eca.Count = 1;
-            int childCount = r.I32();
+            int childCount = reader.I32();
             if (childCount > 0)
             {
-                string[] labels = null;
-                string[] m;
-                if (MULTI.TryGetValue(name, out m)) labels = m;
+                string[] labels;
+                MULTI.TryGetValue(name, out labels);
                 eca.Children = ReadEcas(childCount, true, labels);
                 foreach (WtgEcaList list in eca.Children)
                     foreach (WtgEca child in list.Items)
@@ -496,10 +495,10 @@ namespace War3MapCheck
         /// </summary>
         private static WtgEca ReadEca(bool isChild, bool isArg)
         {
-            int type = r.I32();
-            int childId = isChild ? r.I32() : 0;
-            string name = r.Z();
-            int enable = r.I32();
+            int type = reader.I32();
+            int childId = isChild ? reader.I32() : 0;
+            string name = reader.Str();
+            int enable = reader.I32();
             return ReadEcaInto(type, childId, name, enable);
         }
 
@@ -517,10 +516,10 @@ namespace War3MapCheck
             int maxId = -1;
             for (int i = 0; i < count; i++)
             {
-                int type = r.I32();
-                int childId = isChild ? r.I32() : 0;
-                string name = r.Z();
-                int enable = r.I32();
+                int type = reader.I32();
+                int childId = isChild ? reader.I32() : 0;
+                string name = reader.Str();
+                int enable = reader.I32();
                 WtgEca eca = ReadEcaInto(type, childId, name, enable);
                 // At top level the type code doubles as the list id, so events, conditions and
                 // actions each get their own list.
@@ -984,11 +983,11 @@ namespace War3MapCheck
                 if (err != null) { file.Error = err; return file; }
 
                 byte[] bytes = File.ReadAllBytes(wtgPath);
-                r = new R();
-                r.B = bytes;
-                r.I = 0;
-                string magic = r.C4();
-                int version = r.I32();
+                reader = new Reader();
+                reader.B = bytes;
+                reader.I = 0;
+                string magic = reader.C4();
+                int version = reader.I32();
                 // Only this exact magic and format version are parsed. Any other layout would
                 // break the fixed field reads below.
                 if (magic != "WTG!" || version != 7)
@@ -997,14 +996,14 @@ namespace War3MapCheck
                     return file;
                 }
 
-                int catCount = r.I32();
+                int catCount = reader.I32();
                 for (int i = 0; i < catCount; i++)
                 {
                     var cat = new WtgCategory();
-                    cat.Id = r.I32();
-                    cat.Name = r.Z();
+                    cat.Id = reader.I32();
+                    cat.Name = reader.Str();
                     // This per-category field is read only to stay aligned.
-                    r.I32();
+                    reader.I32();
                     file.Categories.Add(cat);
                 }
                 var catNames = new Dictionary<int, string>();
@@ -1013,38 +1012,38 @@ namespace War3MapCheck
 
                 // Variable records are skipped field by field only to reach the triggers. Their
                 // layout must match the file exactly.
-                if (r.I32() != 2) { file.Error = "变量区格式异常"; return file; }
-                int varCount = r.I32();
+                if (reader.I32() != 2) { file.Error = "变量区格式异常"; return file; }
+                int varCount = reader.I32();
                 for (int i = 0; i < varCount; i++)
                 {
-                    r.Z();
-                    r.Z();
-                    r.I32();
-                    r.I32();
-                    r.I32();
-                    r.I32();
-                    r.Z();
+                    reader.Str();
+                    reader.Str();
+                    reader.I32();
+                    reader.I32();
+                    reader.I32();
+                    reader.I32();
+                    reader.Str();
                 }
                 file.VarCount = varCount;
 
-                int trgCount = r.I32();
+                int trgCount = reader.I32();
                 for (int i = 0; i < trgCount; i++)
                 {
                     var t = new WtgTrigger();
                     t.Index = i + 1;
-                    t.Name = r.Z();
-                    t.Des = r.Z();
-                    t.Type = r.I32();
-                    t.Enable = r.I32();
-                    t.Wct = r.I32();
-                    t.Close = r.I32();
-                    t.Run = r.I32();
-                    t.CategoryId = r.I32();
+                    t.Name = reader.Str();
+                    t.Des = reader.Str();
+                    t.Type = reader.I32();
+                    t.Enable = reader.I32();
+                    t.Wct = reader.I32();
+                    t.Close = reader.I32();
+                    t.Run = reader.I32();
+                    t.CategoryId = reader.I32();
                     string catName;
                     if (!catNames.TryGetValue(t.CategoryId, out catName))
                         catName = "?" + t.CategoryId.ToString();
                     t.Category = catName;
-                    int ecaCount = r.I32();
+                    int ecaCount = reader.I32();
                     if (ecaCount > 0)
                         t.Roots = ReadEcas(ecaCount, false, new[] { "事件", "条件", "动作" });
                     foreach (WtgEcaList list in t.Roots)
@@ -1125,7 +1124,7 @@ namespace War3MapCheck
         }
 
         // ---------------- 二进制读取器 ----------------
-        private class R
+        private class Reader
         {
             public byte[] B = new byte[0];
             public int I;
@@ -1144,7 +1143,7 @@ namespace War3MapCheck
                 return v;
             }
 
-            public string Z()
+            public string Str()
             {
                 int end = I;
                 while (end < B.Length && B[end] != 0) end++;
