@@ -175,18 +175,17 @@ namespace War3MapCheck
             try { ls = File.ReadAllLines(path, Encoding.UTF8); } catch { return 0; }
             int col = 0, row = 0, aliasC = -1, codeC = -1, curRow = -1;
             string alias = "", code = "";
-            int creat = 0;
+            int created = 0;
             // Runs one step past the last line so the final row is flushed through the same path
             // as a row change.
-            for (int li2 = 0; li2 <= ls.Length; li2++)
+            for (int li = 0; li <= ls.Length; li++)
             {
-                bool last = li2 == (ls.Length);
-                string line = last ? "" : ls[li2];
+                bool last = li == ls.Length;
+                string line = last ? "" : ls[li];
                 string v = null;
                 if (!last && line.Length >= 3 && line[0] == 'C' && line[1] == ';') v = SylkValue(line, ref col, ref row);
                 else last = true;
-                int r = row;
-                if (last || r != curRow)
+                if (last || row != curRow)
                 {
                     // An entry is created only when both alias and code are four characters and
                     // differ; a row mapping an id to itself adds nothing.
@@ -195,15 +194,15 @@ namespace War3MapCheck
                         ObjEntry e;
                         // An existing entry keeps its parent if it already has one; only an empty
                         // parent is filled from the SLK.
-                        if (dst.TryGetValue(alias, out e)) { if (e.Parent.Length == 0) { e.Parent = code; e.FromSlkBase = true; creat++; } }
-                        else { e = new ObjEntry { Id = alias, Type = "技能", Parent = code, FromSlkBase = true }; dst[alias] = e; creat++; }
+                        if (dst.TryGetValue(alias, out e)) { if (e.Parent.Length == 0) { e.Parent = code; e.FromSlkBase = true; created++; } }
+                        else { e = new ObjEntry { Id = alias, Type = "技能", Parent = code, FromSlkBase = true }; dst[alias] = e; created++; }
                     }
-                    alias = ""; code = ""; curRow = r;
+                    alias = ""; code = ""; curRow = row;
                 }
                 if (v == null) continue;
                 // Row 1 is the header; its values only locate the alias and code columns. Data
                 // rows before the header is found are ignored.
-                if (r == 1)
+                if (row == 1)
                 {
                     // 表头行：定位 alias 与 code 列
                     if (v.Equals("alias", StringComparison.OrdinalIgnoreCase)) aliasC = col;
@@ -212,7 +211,7 @@ namespace War3MapCheck
                 else if (aliasC >= 0 && col == aliasC) alias = v.Trim();
                 else if (codeC >= 0 && col == codeC) code = v.Trim();
             }
-            return creat;
+            return created;
         }
         public static int Load(string path, string type, Dictionary<string, ObjEntry> dst, Dictionary<int, string> wts, bool abLayout)
         {
@@ -246,12 +245,12 @@ namespace War3MapCheck
                 int modCount = r.I32(); if (modCount < 0 || modCount > 300000) return cnt;
                 for (int i = 0; i < modCount; i++)
                 {
-                    string orig = r.CC(); string lch = r.CC();
+                    string orig = r.CC(); string custom = r.CC();
                     int nm = r.I32(); if (nm < 0 || nm > 20000) return cnt; // 坏字节防爆
                     string a = "";
                     for (int j = 0; j < nm; j++) { string nv = Mod(r, abLayout); if (nv != null && a.Length <= 0) { int sp = nv.IndexOf('\x01'); if (sp >= 0) { string s = TakeName(nv.Substring(0, sp), nv.Substring(sp + 1)); if (s.Length > 0) a = s; } } }
                     ObjEntry e;
-                    if (!dst.TryGetValue(lch, out e)) { e = new ObjEntry { Id = lch, Type = type }; dst[lch] = e; }
+                    if (!dst.TryGetValue(custom, out e)) { e = new ObjEntry { Id = custom, Type = type }; dst[custom] = e; }
                     // A custom object's parent is always its original id, replacing any earlier
                     // parent, including one set from the SLK base.
                     e.Parent = orig;
@@ -494,9 +493,8 @@ namespace War3MapCheck
             {
                 long fsize; uint fflg;
                 if (!mpq.BlockInfo(b, out fsize, out fflg)) continue;
-                // Blocks under 256 bytes or over 96 MB are skipped, as are blocks with the checked
-                // flag bit set.
-                if (fsize < 256 || fsize > 96 << 20 || (fflg & 0x00010000) != 0) continue;
+                // Blocks under 256 bytes or over 96 MB are skipped, as are encrypted blocks.
+                if (fsize < 256 || fsize > 96 << 20 || (fflg & MpqArchive.ENCRYPTED) != 0) continue;
                 byte[] h = mpq.ReadBlockHead(b, 2048);
                 if (h == null || h.Length < 8) continue;
                 // A UTF-8 byte order mark is skipped before matching "STRING".

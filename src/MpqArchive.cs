@@ -14,7 +14,7 @@ namespace War3MapCheck
         public static string LastError = "";
         public static Func<string, string, byte[]> StormFallback;
 
-        const uint IMPLODE = 0x100, COMPRESS = 0x200, ENCRYPTED = 0x10000, FIX_KEY = 0x20000, SINGLE_UNIT = 0x1000000, EXISTS = 0x80000000;
+        internal const uint IMPLODE = 0x100, COMPRESS = 0x200, ENCRYPTED = 0x10000, FIX_KEY = 0x20000, SINGLE_UNIT = 0x1000000, EXISTS = 0x80000000;
         static readonly uint[] Crypt = BuildCrypt();
 
         byte[] _d;
