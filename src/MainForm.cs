@@ -38,7 +38,7 @@ namespace War3MapCheck
         private ToolStrip _bar;
         private ToolStripButton _btnOpen, _btnAi, _btnBatch, _btnExport, _btnSettings, _btnStop;
         private ToolStripDropDownButton _dropExport, _dropApi;
-        private ToolStripLabel _lapAi;
+        private ToolStripLabel _lblAi;
         private StatusStrip _status; private ToolStripStatusLabel _st;
         private SplitContainer _split, _right;
         private TextBox _search; private ListBox _list;
@@ -63,9 +63,9 @@ namespace War3MapCheck
             _btnSettings = new ToolStripButton("设置 (AI 接口)") { DisplayStyle = ToolStripItemDisplayStyle.Text };
             _btnSettings.Click += delegate { AskForApi(false); };
             _dropApi = new ToolStripDropDownButton("接口: …") { DisplayStyle = ToolStripItemDisplayStyle.Text };
-            _lapAi = new ToolStripLabel("AI: …") { Alignment = ToolStripItemAlignment.Right };
+            _lblAi = new ToolStripLabel("AI: …") { Alignment = ToolStripItemAlignment.Right };
             _bar.Items.AddRange(new ToolStripItem[] { _btnOpen, new ToolStripSeparator(), _btnAi, _btnBatch, _dropExport,
-                new ToolStripSeparator(), _dropApi, _btnSettings, _btnStop, _lapAi });
+                new ToolStripSeparator(), _dropApi, _btnSettings, _btnStop, _lblAi });
             Controls.Add(_bar);
 
             _status = new StatusStrip();
@@ -114,7 +114,7 @@ namespace War3MapCheck
             var p = new Panel { Dock = DockStyle.Fill };
             var lb = new Label { Text = "  " + title, Dock = DockStyle.Top, Height = 22, TextAlign = ContentAlignment.MiddleLeft, BackColor = System.Drawing.Color.FromArgb(240, 240, 240) };
             // The Fill body is added before the Top label so that the label keeps its strip and
-            // the body fills the rest. Line 83 relies on the same ordering.
+            // the body fills the rest.
             p.Controls.Add(body); p.Controls.Add(lb);
             return p;
         }
@@ -124,10 +124,10 @@ namespace War3MapCheck
             _cfg = AiConfig.Load();
             if (_cfg.Ready)
             {
-                _lapAi.Text = "AI: " + _cfg.Provider + " / " + _cfg.Model + " ✔";
-                _lapAi.ForeColor = System.Drawing.Color.SeaGreen;
+                _lblAi.Text = "AI: " + _cfg.Provider + " / " + _cfg.Model + " ✔";
+                _lblAi.ForeColor = System.Drawing.Color.SeaGreen;
             }
-            else { _lapAi.Text = "AI: 未配置 ⚠ 点右边「设置」"; _lapAi.ForeColor = System.Drawing.Color.Firebrick; }
+            else { _lblAi.Text = "AI: 未配置 ⚠ 点右边「设置」"; _lblAi.ForeColor = System.Drawing.Color.Firebrick; }
 
             // 接口切换菜单
             _dropApi.Text = "接口: " + (_cfg.Provider ?? "未选") + " ▾";
@@ -344,7 +344,7 @@ namespace War3MapCheck
                 num.Value = 50;
                 if (f.ShowDialog(this) != DialogResult.OK) return;
                 // In the dialog, 0 means no limit. It is passed on as -1.
-                bool onlyAbil = r1.Checked; int mc = (int)num.Value; if (mc == 0) mc = -1;
+                bool onlyAbil = r1.Checked; int maxCount = (int)num.Value; if (maxCount == 0) maxCount = -1;
 
                 // The default file name is built from the loaded map's label, so this path needs a
                 // map to be open. The batch button is only enabled after a successful load.
@@ -359,7 +359,7 @@ namespace War3MapCheck
                 string outPath = sf.FileName;
                 Task.Run(delegate
                 {
-                    string md = Ai.Batch(cfg, src, all, funcs, mapName, onlyAbil, mc,
+                    string md = Ai.Batch(cfg, src, all, funcs, mapName, onlyAbil, maxCount,
                         delegate (int d, int n, string title) { try { this.BeginInvoke(new Action(delegate { _st.Text = "生成中 " + d + "/" + n + "：" + title; })); } catch { } },
                         delegate { return _cancel; });
                     // A failed write is reported, and the generated text is shown so it is not lost.

@@ -168,11 +168,11 @@ namespace War3MapCheck
             // disabled.
             if (c.BaseUrl.Length == 0) { _status.ForeColor = Color.Firebrick; _status.Text = "先填接口地址"; _test.Enabled = true; return; }
             string info;
-            var ok = Ai.Test(c, out info);
-            _status.ForeColor = ok != null ? Color.SeaGreen : Color.Firebrick;
+            var reply = Ai.Test(c, out info);
+            _status.ForeColor = reply != null ? Color.SeaGreen : Color.Firebrick;
             // A non-null reply means success; it is cut to 60 characters plus an ellipsis to fit
             // the status label.
-            _status.Text = ok != null ? "✔ 可用，模型回了：" + (ok.Length > 60 ? ok.Substring(0, 60) + "…" : ok) : "✘ " + info;
+            _status.Text = reply != null ? "✔ 可用，模型回了：" + (reply.Length > 60 ? reply.Substring(0, 60) + "…" : reply) : "✘ " + info;
             _test.Enabled = true;
         }
 
