@@ -13,8 +13,6 @@ namespace War3MapCheck
         [STAThread]
         static void Main(string[] args)
         {
-            // A null args array is normalised here, but the checks below still read args directly.
-            _rawArgs = args ?? new string[0];
             UiScale.Init();
             Application.ThreadException += (s, e) => ShowError(e.Exception);
             AppDomain.CurrentDomain.UnhandledException += (s, e) => ShowError(e.ExceptionObject as Exception);
@@ -61,7 +59,7 @@ namespace War3MapCheck
             try
             {
                 // 输出被重定向时用 UTF-8；真正的控制台跟随「chcp」的代码页
-                Encoding enc = redirected ? (Encoding)new UTF8Encoding(false) : null;
+                Encoding enc = redirected ? new UTF8Encoding(false) : null;
                 if (enc == null)
                 {
                     try { uint cp = GetConsoleOutputCP(); if (cp > 0) enc = Encoding.GetEncoding((int)cp); } catch { }
@@ -154,7 +152,5 @@ namespace War3MapCheck
 
         // 程序自带目录；取不到时用当前目录
         public static string BaseDir { get { try { return AppDomain.CurrentDomain.BaseDirectory; } catch { return "."; } } }
-
-        static string[] _rawArgs = new string[0];
     }
 }

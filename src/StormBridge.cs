@@ -110,7 +110,7 @@ namespace War3MapCheck
                 var buf = new byte[n];
                 uint rd;
                 if (!SFileReadFile(hFile, buf, (uint)n, out rd, IntPtr.Zero)) return null;
-                if (rd != (uint)n) Array.Resize(ref buf, (int)rd);
+                if (rd != n) Array.Resize(ref buf, (int)rd);
                 return buf;
             }
             finally { SFileCloseFile(hFile); }
