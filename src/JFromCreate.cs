@@ -109,7 +109,7 @@ namespace War3MapCheck
             {
                 var m = ReCt.Match(lines[i]);
                 if (!m.Success) continue;
-                string var = m.Groups[1].Value;
+                string varName = m.Groups[1].Value;
                 int head = owner[i];
                 // Creations outside any function get an empty InFunc.
                 string inFunc = head >= 0 ? nameAt[head] : "";
@@ -118,9 +118,9 @@ namespace War3MapCheck
                     var fm = ReFunc.Match(lines[head]);
                     if (fm.Success) inFunc = fm.Groups[1].Value;
                 }
-                var t = new JTrigger { Idx = result.Count, Line = i + 1, Var = var, InFunc = inFunc };
+                var t = new JTrigger { Idx = result.Count, Line = i + 1, Var = varName, InFunc = inFunc };
                 // 同一函数内往下扫，遇到同一变量再次 CreateTrigger 即停
-                string reAgain = "^\\s*(?:set\\s+)?" + Regex.Escape(var) + "\\s*=\\s*CreateTrigger";
+                string reAgain = "^\\s*(?:set\\s+)?" + Regex.Escape(varName) + "\\s*=\\s*CreateTrigger";
                 // The scan stops at the first line owned by another function, so registrations
                 // made elsewhere are never attached.
                 for (int j = i + 1; j < lines.Length && owner[j] == head; j++)
@@ -132,7 +132,7 @@ namespace War3MapCheck
                     var cm = ReArgFn.Match(line);
                     // The variable must be followed by a comma, so only calls passing it as an
                     // argument count.
-                    if (!cm.Success || !Regex.IsMatch(line, "\\b" + Regex.Escape(var) + "\\s*,")) continue;
+                    if (!cm.Success || !Regex.IsMatch(line, "\\b" + Regex.Escape(varName) + "\\s*,")) continue;
                     string fn = cm.Groups[1].Value;
                     // Events accumulate, but a later condition or action line replaces the earlier
                     // one.

@@ -225,12 +225,12 @@ namespace War3MapCheck
         public static string JoinSuffix(string name, string sfx)
         {
             if (string.IsNullOrEmpty(sfx)) return name;
-            string s2 = sfx.Trim();
-            if (s2.Length == 0) return name;
-            if (name.Length == 0) return s2;
-            char c0 = s2[0];
+            string s = sfx.Trim();
+            if (s.Length == 0) return name;
+            if (name.Length == 0) return s;
+            char c0 = s[0];
             bool sym = c0 == '(' || c0 == '（' || c0 == '[' || c0 == '【' || c0 == '-' || c0 == '+' || c0 == '/' || c0 == '\u00b7' || c0 == '.' || c0 == ':' || c0 == '：';
-            return name + (sym ? "" : " ") + s2;
+            return name + (sym ? "" : " ") + s;
         }
 
         /// <summary>

@@ -11,7 +11,7 @@ namespace War3MapCheck
         public static JSource Src;
 
         // 事件名 → 人话（静态部分；动态部分交给 WTG 事件库）
-        static readonly Dictionary<string, string> EV = new Dictionary<string, string>(StringComparer.Ordinal)
+        static readonly Dictionary<string, string> EventNames = new Dictionary<string, string>(StringComparer.Ordinal)
         {
             { "EVENT_PLAYER_UNIT_SPELL_EFFECT", "任意单位·施放技能效果" },
             { "EVENT_PLAYER_UNIT_SPELL_CAST", "任意单位·开始施法" },
@@ -175,11 +175,11 @@ namespace War3MapCheck
                             int dep = 0, k = j; bool inq = false;
                             for (; k < s.Length; k++)
                             {
-                                char ch2 = s[k];
-                                if (ch2 == '"') inq = !inq;
+                                char ch = s[k];
+                                if (ch == '"') inq = !inq;
                                 if (inq) continue;
-                                if (ch2 == '(') dep++;
-                                else if (ch2 == ')') { dep--; if (dep == 0) break; }
+                                if (ch == '(') dep++;
+                                else if (ch == ')') { dep--; if (dep == 0) break; }
                             }
                             if (k < s.Length)
                             {
@@ -236,9 +236,8 @@ namespace War3MapCheck
                 if (!string.IsNullOrEmpty(tpl) && tpl.Contains("${"))
                 {
                     var args = SplitArgs(innerArgs);
-                    string outTxt = tpl;
                     int idx = 0;
-                    outTxt = Regex.Replace(outTxt, @"\$\{[^}]*\}", m =>
+                    string outTxt = Regex.Replace(tpl, @"\$\{[^}]*\}", m =>
                     {
                         if (idx < args.Count) return Expr(args[idx++], Src);
                         return m.Value;
@@ -287,7 +286,7 @@ namespace War3MapCheck
                 for (int i = 1; i < args.Count; i++)       // 第 0 个参数是事件资源，跳过
                 {
                     string arg = args[i];
-                    foreach (var kv in EV) arg = arg.Replace(kv.Key, kv.Value);
+                    foreach (var kv in EventNames) arg = arg.Replace(kv.Key, kv.Value);
                     renderedArgs.Add(Expr(arg, src));
                 }
                 string title = WtgLoader.TitleOf("event", name);
@@ -431,8 +430,7 @@ namespace War3MapCheck
                 // 独立调用：call X(args) 或 X(args) —— 全部走同一套渲染
                 if (s.StartsWith("call "))
                 {
-                    string note = s.Substring(5).Trim();
-                    outs.Add(Pad(depth) + Expr(note, src));
+                    outs.Add(Pad(depth) + Expr(s.Substring(5).Trim(), src));
                     emitted++;
                     continue;
                 }
